@@ -221,8 +221,14 @@ namespace VelraNia.BrutalMinusRU
                 : new Color(0f, 1f, 0f, original.a);
             if (p.color != desired) p.color = desired;
             // With the font switch off, only the colour is managed and the panel keeps its own
-            // size.
-            if (!changeFont.Value) return;
+            // size. An overlay made while it was on goes, with the height element added for it, and
+            // the TMP glyphs show again; switching back on builds a new overlay.
+            if (!changeFont.Value)
+            {
+                if (state.Overlay != null) { Destroy(state.Overlay.gameObject); state.Overlay = null; p.maxVisibleCharacters = state.OriginalMaxVisible; }
+                if (state.AddedLayout) { Destroy(state.Layout); state.Layout = null; state.AddedLayout = false; }
+                return;
+            }
             // Example: an original size of 20 with scale .82 gives 16.4. A configured 2.0 is
             // clamped to 1.2, giving 24.
             float size = state.OriginalSize * Mathf.Clamp(fontScale.Value, .65f, 1.2f);
