@@ -158,8 +158,7 @@ namespace VelraNia.BrutalMinusRU
                     foreach (var d in dead) panels.Remove(d);
                     // This call also returns inactive objects and objects outside any scene;
                     // IsBrutalPanel filters those out with its scene check.
-                    var all = Resources.FindObjectsOfTypeAll<TextMeshProUGUI>();
-                    foreach (var p in all)
+                    foreach (var p in Resources.FindObjectsOfTypeAll<TextMeshProUGUI>())
                         if (p != null && !panels.ContainsKey(p) && IsBrutalPanel(p))
                         {
                             // The size is recorded once, here, so the scaling in ApplyAppearance
@@ -264,8 +263,7 @@ namespace VelraNia.BrutalMinusRU
                 // existing one, Layout stays null and the height is never synced.
                 if (p.GetComponent<UI.ContentSizeFitter>() != null || (p.transform.parent != null && p.transform.parent.GetComponent<UI.LayoutGroup>() != null))
                 {
-                    var le = p.GetComponent<UI.LayoutElement>();
-                    if (le == null) { state.Layout = p.gameObject.AddComponent<UI.LayoutElement>(); state.AddedLayout = true; state.Layout.layoutPriority = 100; }
+                    if (p.GetComponent<UI.LayoutElement>() == null) { state.Layout = p.gameObject.AddComponent<UI.LayoutElement>(); state.AddedLayout = true; state.Layout.layoutPriority = 100; }
                 }
                 Logger.LogInfo("Panel renderer: Unity UI Text (full Cyrillic; original TMP retained for BCM layout).");
             }
