@@ -434,7 +434,7 @@ namespace VelraNia.BrutalMinusRU
                 // A glyph index of 0 means the font has no glyph for that character, so the
                 // character is left out.
                 if (!FontEngine.TryGetGlyphIndex(ch, out index) || index == 0) continue;
-                glyphIndices.Add((uint)ch, index);
+                glyphIndices.Add(ch, index);
                 indexSet.Add(index);
             }
             // The atlas starts fully transparent: 2048 by 2048 one-byte pixels, all zero.
